@@ -900,7 +900,7 @@ namespace FeverScreen
                 }
                 else
                 {
-                    Console.WriteLine($"Cannot retrieve network settings.");
+                    Console.WriteLine($"Cannot retrieve light settings.");
                     isLightSettingOk = false;
                 }
             }
