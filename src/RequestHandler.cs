@@ -54,6 +54,8 @@ namespace FeverScreen
         {
             var start = str.IndexOf(strStart);
             var end = str.IndexOf(strEnd);
+            if (start < 0 || end < 0)
+                return "";
             var subString = str.Substring(start + strStart.Length, end - start - strEnd.Length);
             return subString.Trim();
         }
@@ -121,6 +123,16 @@ namespace FeverScreen
                 }
                 Console.WriteLine("Caught Exception: " + excWeb.Message);
                 Console.WriteLine("Stack: " + excWeb.StackTrace);
+                isFaceSettingOK = false;
+            }
+            catch (HttpRequestException exHttp)
+            {
+                Console.WriteLine("Server is not responding, Err: {0}", exHttp.Message);
+                isFaceSettingOK = false;
+            }
+            catch (TaskCanceledException exTask)
+            {
+                Console.WriteLine("Err: {0}", exTask.Message);
                 isFaceSettingOK = false;
             }
         }
@@ -545,7 +557,7 @@ namespace FeverScreen
             {
                 quoted[i] = outputs[i].Groups[1].Value;
             }
-            return quoted[0];
+            return quoted.Length > 0 ? quoted[0] : "";
         }
 
         public async Task GetNetworkSettings()
@@ -576,6 +588,12 @@ namespace FeverScreen
                     string outGateway = "id=\"outGatewayGet\"";
                     string outDNSFirstServer = "id=\"outDNSFirstServerGet\"";
                     string outDNSSecondServer = "id=\"outDNSSecondServerGet\"";
+                    if (!new[] { outIPAddr, outMaskAddr, outGateway, outDNSFirstServer, outDNSSecondServer }.All(readData.Contains))
+                    {
+                        Console.WriteLine($"Cannot retrieve network settings.");
+                        isNetworkSettingOK = false;
+                        return;
+                    }
 
                     //outIpAddress of network settings
                     indS = readData.IndexOf(outIPAddr);
@@ -652,6 +670,16 @@ namespace FeverScreen
                 }
                 Console.WriteLine("Caught Exception: " + excWeb.Message);
                 Console.WriteLine("Stack: " + excWeb.StackTrace);
+                isNetworkSettingOK = false;
+            }
+            catch (HttpRequestException exHttp)
+            {
+                Console.WriteLine("Server is not responding, Err: {0}", exHttp.Message);
+                isNetworkSettingOK = false;
+            }
+            catch (TaskCanceledException exTask)
+            {
+                Console.WriteLine("Err: {0}", exTask.Message);
                 isNetworkSettingOK = false;
             }
         }
@@ -732,6 +760,7 @@ namespace FeverScreen
             catch
             {
                 Console.WriteLine("Error occured to get a value");
+                isLightSettingOk = false;
             }
             return idx;
         }
@@ -776,7 +805,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightMode = GetValue(readData.Substring(indS, indE - indS), lightMode);
                     }
@@ -793,7 +822,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightStartHour = GetValue(readData.Substring(indS, indE - indS), startHour);
                     }
@@ -809,7 +838,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightStartMin = GetValue(readData.Substring(indS, indE - indS), startMin);
                     }
@@ -825,7 +854,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightEndHour = GetValue(readData.Substring(indS, indE - indS), endHour);
                     }
@@ -841,7 +870,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightEndMin = GetValue(readData.Substring(indS, indE - indS), endMin);
                     }
@@ -857,7 +886,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightSwitch = GetValue(readData.Substring(indS, indE - indS), lightSwitch);
                     }
@@ -873,7 +902,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightBrightAuto = GetValue(readData.Substring(indS, indE - indS), brightAuto);
                     }
@@ -889,7 +918,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    if (indS < indE)
+                    if (indS >= 0)
                     {
                         LightBrightManual = GetValue(readData.Substring(indS, indE - indS), brightManual);
                     }
@@ -916,6 +945,16 @@ namespace FeverScreen
                 }
                 Console.WriteLine("Caught Exception: " + excWeb.Message);
                 Console.WriteLine("Stack: " + excWeb.StackTrace);
+                isLightSettingOk = false;
+            }
+            catch (HttpRequestException exHttp)
+            {
+                Console.WriteLine("Server is not responding, Err: {0}", exHttp.Message);
+                isLightSettingOk = false;
+            }
+            catch (TaskCanceledException exTask)
+            {
+                Console.WriteLine("Err: {0}", exTask.Message);
                 isLightSettingOk = false;
             }
         }

@@ -1,3 +1,4 @@
+using System.Net;
 using Xunit;
 
 // The tests share the console, whose output they read.
@@ -25,6 +26,44 @@ namespace FeverScreen.Tests
         public async Task StopsWhenNoCameraAnswers()
         {
             Assert.Contains("Cannot connect to the device at 127.0.0.3", await Run(1, "127.0.0.3", "face"));
+        }
+
+        [Fact]
+        public async Task ReadsFailWithoutACameraBehindTheAddress()
+        {
+            var handler = new RequestHandler { isFaceSettingOK = true, isNetworkSettingOK = true, isLightSettingOk = true };
+            await handler.CheckConnection("127.0.0.3");
+            await handler.GetFaceSettings();
+            await handler.GetNetworkSettings();
+            await handler.GetLightSetting();
+            Assert.False(handler.isFaceSettingOK || handler.isNetworkSettingOK || handler.isLightSettingOk);
+        }
+
+        [Fact]
+        public async Task ReadsFailOnAPageWithoutTheirFields()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.4:80/");
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    context.Response.OutputStream.Write("<html></html>\n"u8);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                Assert.Contains("Cannot read the face settings.", await Run(1, "127.0.0.4", "face"));
+                Assert.Contains("Cannot retrieve network settings.", await Run(1, "127.0.0.4", "network"));
+                Assert.Contains("Reading the light settings failed.", await Run(1, "127.0.0.4", "light"));
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
 
         [Fact]
