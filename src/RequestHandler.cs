@@ -50,7 +50,7 @@ namespace FeverScreen
         public int LightBrightManual { get; set; }
         public int LightSwitch { get; set; }
 
-        private string ExctractText(string str, string strStart, string strEnd)
+        private string ExtractText(string str, string strStart, string strEnd)
         {
             var start = str.IndexOf(strStart);
             var end = str.IndexOf(strEnd);
@@ -86,7 +86,7 @@ namespace FeverScreen
                 var readData = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    readData = ExctractText(readData, @"<!---------\/---------ASP_GET---------\/--------->"
+                    readData = ExtractText(readData, @"<!---------\/---------ASP_GET---------\/--------->"
                                                     , @"<!---------/\---------ASP_GET---------/\--------->");
                     readData = ReplacebyEmptyText(readData, "</div>");
                     readData = ReplacebyEmptyText(readData, "\"");
