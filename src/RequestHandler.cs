@@ -82,7 +82,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
                 var readData = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -171,8 +170,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
-                var readData = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                     isConnected = true;
                 else
@@ -238,7 +235,6 @@ namespace FeverScreen
 
                 var parameters = new FormUrlEncodedContent(values);
                 var response = await client.PostAsync(url, parameters);
-                var responseString = response.StatusCode;
                 var readData = await response.Content.ReadAsStringAsync();
                 if (readData.Contains("$STATE$=1\n"))
                 {
@@ -294,7 +290,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
                 var readData = await response.Content.ReadAsStringAsync();
                 if (readData == "$STATE$=1\n")
                 {
@@ -350,7 +345,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
 
                 if (response.StatusCode == HttpStatusCode.OK)
                     isReboot = true;
@@ -442,7 +436,6 @@ namespace FeverScreen
 
                 var parameters = new FormUrlEncodedContent(values);
                 var response = await client.PostAsync(url, parameters);
-                var responseString = response.StatusCode;
                 if (response.StatusCode == HttpStatusCode.OK)
                     isSetLocalTime = true;
                 else
@@ -513,7 +506,6 @@ namespace FeverScreen
 
                 var parameters = new FormUrlEncodedContent(values);
                 var response = await client.PostAsync(url, parameters);
-                var responseString = response.StatusCode;
 
                 if (response.StatusCode == HttpStatusCode.OK)
                     isSetServer = true;
@@ -576,7 +568,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
                 var readData = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -781,7 +772,6 @@ namespace FeverScreen
                 };
 
                 var response = await client.PostAsync(url, null);
-                var responseString = response.StatusCode;
                 var readData = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
