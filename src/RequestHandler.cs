@@ -589,7 +589,7 @@ namespace FeverScreen
                     //outIpAddress of network settings
                     indS = readData.IndexOf(outIPAddr);
                     var idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }  
@@ -600,7 +600,7 @@ namespace FeverScreen
                     //outMaskIpAddress of network settings
                     indS = readData.IndexOf(outMaskAddr);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -611,7 +611,7 @@ namespace FeverScreen
                     //outGateway of network settings
                     indS = readData.IndexOf(outGateway);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -622,7 +622,7 @@ namespace FeverScreen
                     //outDNSFirstServer of network settings
                     indS = readData.IndexOf(outDNSFirstServer);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -633,7 +633,7 @@ namespace FeverScreen
                     //outDNSSecondServer of network settings
                     indS = readData.IndexOf(outDNSSecondServer);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -790,7 +790,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(lightMode);
                     var idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -807,7 +807,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(startHour);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -823,7 +823,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(startMin);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -839,7 +839,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(endHour);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -855,7 +855,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(endMin);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -871,7 +871,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(lightSwitch);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -887,7 +887,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(brightAuto);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
@@ -903,7 +903,7 @@ namespace FeverScreen
 
                     indS = readData.IndexOf(brightManual);
                     idx = indS + 1;
-                    while (readData[idx] != (char)10)
+                    while (readData[idx] != '\n')
                     {
                         idx++;
                     }
