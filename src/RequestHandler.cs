@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Text;
-using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http;
-using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
