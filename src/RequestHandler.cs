@@ -592,8 +592,7 @@ namespace FeverScreen
                         idx++;
                     }  
                     indE = idx;
-                    outIPAddr = GetIPfromString(readData.Substring(indS, indE - indS));
-                    OutIPAddr = outIPAddr;
+                    OutIPAddr = GetIPfromString(readData.Substring(indS, indE - indS));
 
                     //outMaskIpAddress of network settings
                     indS = readData.IndexOf(outMaskAddr);
@@ -603,8 +602,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    outMaskAddr = GetIPfromString(readData.Substring(indS, indE - indS));
-                    OutMaskAddr = outMaskAddr;
+                    OutMaskAddr = GetIPfromString(readData.Substring(indS, indE - indS));
 
                     //outGateway of network settings
                     indS = readData.IndexOf(outGateway);
@@ -614,8 +612,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    outGateway = GetIPfromString(readData.Substring(indS, indE - indS));
-                    OutGateway = outGateway;
+                    OutGateway = GetIPfromString(readData.Substring(indS, indE - indS));
 
                     //outDNSFirstServer of network settings
                     indS = readData.IndexOf(outDNSFirstServer);
@@ -625,8 +622,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    outDNSFirstServer = GetIPfromString(readData.Substring(indS, indE - indS));
-                    OutDNSPrimary = outDNSFirstServer;
+                    OutDNSPrimary = GetIPfromString(readData.Substring(indS, indE - indS));
 
                     //outDNSSecondServer of network settings
                     indS = readData.IndexOf(outDNSSecondServer);
@@ -636,8 +632,7 @@ namespace FeverScreen
                         idx++;
                     }
                     indE = idx;
-                    outDNSSecondServer = GetIPfromString(readData.Substring(indS, indE - indS));
-                    OutDNSSecondary = outDNSSecondServer;
+                    OutDNSSecondary = GetIPfromString(readData.Substring(indS, indE - indS));
 
                     isNetworkSettingOK = true;
                 }
@@ -981,7 +976,7 @@ namespace FeverScreen
                     { "LightSwitch", lightSwitch.ToString() },
                     { "BrightManu", lightBrightManual.ToString() }
                 };
-                Dictionary<string, string> values = new Dictionary<string, string>();
+                Dictionary<string, string> values;
 
                 if (lightMode == 1)
                 {
